@@ -76,6 +76,48 @@ public sealed class History
         return true;
     }
 
+    /// <summary>
+    /// Add the backup's items, pinboards and snippets that this library lacks, under Capture's
+    /// caps and sensitive rules. The current settings are kept.
+    /// </summary>
+    public void Import(Library backup, DateTimeOffset now)
+    {
+        var boards = Library.Boards.Select(b => b.Id).ToHashSet();
+        Library.Boards.AddRange(backup.Boards.Where(b => boards.Add(b.Id)));
+        var snippets = Library.Snippets.Select(s => s.Id).ToHashSet();
+        Library.Snippets.AddRange(backup.Snippets.Where(s => snippets.Add(s.Id)));
+
+        var digests = Library.Items.Select(i => i.ContentDigest).ToHashSet();
+        var ids = Library.Items.Select(i => i.Id).ToHashSet();
+        long bytes = Library.Items.Sum(i => i.PayloadBytes);
+        var added = new List<Clip>();
+        // Backup items are newest-first, so the newest are kept when a cap is reached. Nothing
+        // already here is evicted to make room.
+        foreach (var item in backup.Items)
+        {
+            string fingerprint = item.Fingerprint();
+            if (!digests.Add(fingerprint) || item.PayloadBytes > 25 * 1024 * 1024
+                || bytes + item.PayloadBytes > 100 * 1024 * 1024
+                || Library.Items.Count + added.Count >= MaxItems) continue;
+            bytes += item.PayloadBytes;
+            added.Add(item with
+            {
+                // A backup may hold an item edited here since, under the same Id.
+                Id = ids.Add(item.Id) ? item.Id : Guid.NewGuid(),
+                Sensitive = item.Sensitive ?? (Library.Settings.DetectSensitive && item.Text is not null
+                    ? SensitiveData.Detect(item.Text) : null),
+                ContentDigest = fingerprint,
+            });
+        }
+        // The stable sort keeps the list newest-first by CopiedAt, with existing items first on ties.
+        var merged = Library.Items.Concat(added).OrderByDescending(i => i.CopiedAt).ToList();
+        Library.Items.Clear();
+        Library.Items.AddRange(merged);
+        // now is for the retention pass, as in Capture: imported items count against HistoryLimit
+        // and retention, and detected secrets expire SensitiveMinutes after their copy time.
+        Prune(now);
+    }
+
     /// <summary>Apply every retention rule. Returns whether anything was removed.</summary>
     public bool Prune(DateTimeOffset now)
     {
