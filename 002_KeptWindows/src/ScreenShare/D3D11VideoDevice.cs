@@ -104,6 +104,37 @@ internal sealed class H264Decoder : IDisposable
     private int stride;
     internal bool UsesD3D11 => deviceManager is not null;
 
+    internal H264Decoder(int width, int height)
+    {
+        this.width = width;
+        this.height = height;
+        try
+        {
+            // S_OK and S_FALSE both need a CoUninitialize; RPC_E_CHANGED_MODE leaves the thread's
+            // apartment as it was, with nothing to undo.
+            int hr = MediaFoundation.CoInitializeEx(0, 0);
+            if (hr != unchecked((int)0x80010106))
+            {
+                MediaFoundation.Check(hr);
+                comInitialized = true;
+            }
+            MediaFoundation.Check(MediaFoundation.MFStartup(0x00020070, 0));
+            started = true;
+            try { Configure(allowD3D11: true); }
+            catch
+            {
+                // Hardware decoding couldn't be set up; the software decoder is tried instead.
+                ReleaseTransform();
+                Configure(allowD3D11: false);
+            }
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
+    }
+
     private void Configure(bool allowD3D11)
     {
         // Hardware attachment is optional, but failing to set the input or output type throws.
