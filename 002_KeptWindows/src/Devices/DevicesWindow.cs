@@ -4,7 +4,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Runtime.CompilerServices;
-using Kept.Core.Devices;
 using Media = System.Windows.Media;
 using QRCoder;
 
