@@ -19,7 +19,6 @@ public sealed record LinkPacket(
     string? Nonce = null,
     string? Key = null,
     string? Platform = null,
-    string? Host = null,
     int? Port = null,
     int? Width = null,
     int? Height = null,

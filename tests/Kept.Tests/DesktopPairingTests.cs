@@ -11,14 +11,15 @@ public class DesktopPairingTests
 
     sealed class Prompts
     {
-        public bool Accept = true, InitiatorCompares = true, ResponderCompares = true;
+        public bool Accept = true, InitiatorCompares = true, ResponderCompares = true, InitiatorWaitsForResponder;
         public string? InitiatorCode, ResponderCode;
         public int Listening;
     }
 
     /// <summary>
     /// Both ends over one loopback connection, as DeviceLink runs them: the listener writes the
-    /// hello, reads the request and responds. Waits for both, whatever their outcome.
+    /// hello, reads the request and responds, and closes the connection when that fails. Waits for
+    /// both, whatever their outcome.
     /// </summary>
     static async Task<(Task<PairedDevice> Initiator, Task<PairedDevice> Responder)> Pair(Prompts prompts)
     {
@@ -36,17 +37,26 @@ public class DesktopPairingTests
 
             var responder = Respond(incoming.GetStream());
             var initiator = DesktopPairing.Initiate(client.GetStream(), Initiator, "Sender", "127.0.0.1", prompts.Listening, 4242,
-                (_, code, _) => { prompts.InitiatorCode = code; return Task.FromResult(prompts.InitiatorCompares); }, token);
+                async (_, code, _) =>
+                {
+                    prompts.InitiatorCode = code;
+                    if (prompts.InitiatorWaitsForResponder) await Task.WhenAny(responder);
+                    return prompts.InitiatorCompares;
+                }, token);
             try { await Task.WhenAll(initiator, responder); } catch { }
             return (initiator, responder);
 
             async Task<PairedDevice> Respond(Stream stream)
             {
-                await LinkSession.WritePlain(stream, LinkSession.Hello(), token);
-                var request = await LinkSession.ReadPlain(stream, token);
-                return await DesktopPairing.Respond(stream, request, Responder, "Receiver", "10.0.0.2", prompts.Listening,
-                    (_, _) => Task.FromResult(prompts.Accept),
-                    (_, code, _) => { prompts.ResponderCode = code; return Task.FromResult(prompts.ResponderCompares); }, token);
+                try
+                {
+                    await LinkSession.WritePlain(stream, LinkSession.Hello(), token);
+                    var request = await LinkSession.ReadPlain(stream, token);
+                    return await DesktopPairing.Respond(stream, request, Responder, "Receiver", "10.0.0.2", prompts.Listening,
+                        (_, _) => Task.FromResult(prompts.Accept),
+                        (_, code, _) => { prompts.ResponderCode = code; return Task.FromResult(prompts.ResponderCompares); }, token);
+                }
+                catch { incoming.Dispose(); throw; }
             }
         }
         finally { server.Stop(); }
@@ -91,5 +101,15 @@ public class DesktopPairingTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => initiator);
         // The responder confirmed its code, then learns the other side didn't.
         await Assert.ThrowsAsync<InvalidDataException>(() => responder);
+    }
+
+    [Fact]
+    public async Task CodeRefusedBeforeTheOtherConfirms_ReportsTheRefusal()
+    {
+        // The responder refuses and closes before the initiator's user confirms the code.
+        var (initiator, responder) = await Pair(new Prompts { ResponderCompares = false, InitiatorWaitsForResponder = true });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => responder);
+        var refused = await Assert.ThrowsAsync<InvalidDataException>(() => initiator);
+        Assert.Equal("The codes weren't confirmed on the other computer. Nothing was paired.", refused.Message);
     }
 }

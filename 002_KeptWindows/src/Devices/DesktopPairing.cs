@@ -83,10 +83,19 @@ internal static class DesktopPairing
 
         if (!await compare(peerName, code, token))
             throw await Refused(stream, "The codes weren't confirmed on the other computer. Nothing was paired.", token);
-        await LinkSession.WritePlain(stream, new LinkPacket("pair-confirm", 0, null, null, null, null, null,
-            Key: Encoding.UTF8.GetString(Proof(initiator ? "initiator" : "responder"))), token);
-        var answer = await LinkSession.ReadPlain(stream, token);
-        if (answer.Error is { } error) throw new InvalidDataException(error);
+        IOException? failed = null;
+        try
+        {
+            await LinkSession.WritePlain(stream, new LinkPacket("pair-confirm", 0, null, null, null, null, null,
+                Key: Encoding.UTF8.GetString(Proof(initiator ? "initiator" : "responder"))), token);
+        }
+        // The other side may have refused and closed already: its refusal still waits to be read.
+        catch (IOException error) { failed = error; }
+        LinkPacket answer;
+        try { answer = await LinkSession.ReadPlain(stream, token); }
+        catch (IOException) when (failed is not null) { throw failed; }
+        if (answer.Error is { } refusal) throw new InvalidDataException(refusal);
+        if (failed is not null) throw failed;
         if (answer.Type != "pair-confirm" ||
             !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(answer.Key ?? ""), Proof(initiator ? "responder" : "initiator")))
             throw new CryptographicException("The codes didn't match. Nothing was paired.");

@@ -68,7 +68,7 @@ internal sealed class DeviceLink : IDisposable
 
     /// <summary>The kinds of failure the link reports with a sentence; never a bug's.</summary>
     public static bool IsLinkError(Exception error) =>
-        error is IOException or Win32Exception or CryptographicException or TimeoutException
+        error is IOException or InvalidDataException or Win32Exception or CryptographicException or TimeoutException
             or InvalidOperationException or UnauthorizedAccessException or JsonException;
 
     /// <summary>Listens, advertises and looks for nearby computers; a second call does nothing.</summary>
