@@ -17,7 +17,7 @@ public sealed class AccountClient
     readonly HttpClient http;
     readonly IAccountStore store;
     readonly string? deviceName;
-    readonly Uri server;
+    readonly Uri? server;
     // One refresh at a time, so two calls that find the access token expired don't both spend it.
     readonly SemaphoreSlim refreshing = new(1, 1);
     AccountRecord record;
@@ -30,7 +30,9 @@ public sealed class AccountClient
         this.deviceName = deviceName;
         var url = Environment.GetEnvironmentVariable("KEPT_ACCOUNT_URL");
         url = string.IsNullOrWhiteSpace(url) ? "https://vendor.example/" : url.Trim();
-        server = new Uri(url.EndsWith('/') ? url : url + "/");
+        // A value that isn't an http or https URL reaches no server: each request fails as offline.
+        server = Uri.TryCreate(url.EndsWith('/') ? url : url + "/", UriKind.Absolute, out var parsed)
+            && parsed.Scheme is "http" or "https" ? parsed : null;
         // The DeviceId is made on first use and then kept across sign-ins and sign-outs.
         var loaded = store.Load();
         if (loaded is null || string.IsNullOrEmpty(loaded.DeviceId))
@@ -257,6 +259,10 @@ public sealed class AccountClient
 
     async Task<HttpResponseMessage> Exchange(HttpMethod method, string path, object? content, string? token, CancellationToken cancel)
     {
+        if (server is null)
+        {
+            throw Offline();
+        }
         using var request = new HttpRequestMessage(method, new Uri(server, path));
         if (content is not null)
         {

@@ -23,15 +23,16 @@ public enum ContentKind
 }
 
 /// <summary>
-/// Whether the panel may be used. Unknown, the default, reads while the account check is pending;
-/// Unlocked is Pro under the name the paywall uses.
+/// Whether the panel may be used. Unknown, the default, reads while the account check is pending.
+/// Unlocked and StaleUnknown are Pro under the names the paywall and the account panel use: with
+/// ProGate.LastError set, the account panel reads a Pro as only the last good answer.
 /// </summary>
 public enum ProAccess
 {
     Unknown,
     Pro,
     Locked,
-    StaleUnknown,
+    StaleUnknown = Pro,
     Unlocked = Pro,
 }
 

@@ -69,7 +69,7 @@ static class Program
         // On a failed load, Kept exits before anything writes to the library path, so the existing
         // file stays untouched.
         try { library = store.Load(); }
-        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or ArgumentException)
+        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException or ArgumentException)
         {
             MessageBox.Show("Kept couldn't open its library. Your existing file has been preserved.\n\n"
                 + error.Message + "\n\n" + path,

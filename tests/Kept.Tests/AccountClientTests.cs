@@ -224,4 +224,28 @@ public class AccountClientTests
         Assert.Null(gate.LastError);
         Assert.Null(store.Record!.SignedEntitlement);
     }
+
+    [Fact]
+    public async Task AccountUrlThatIsNotHttp_FailsAsOffline_AndLeavesProLocked()
+    {
+        // Only this class builds AccountClients, and xunit runs its tests one at a time.
+        var server = new Server((_, _, _) => Json(new { accessToken = "a1" }));
+        var saved = Environment.GetEnvironmentVariable("KEPT_ACCOUNT_URL");
+        try
+        {
+            // Another scheme, then no URL at all.
+            foreach (var url in new[] { "localhost:5080", "127.0.0.1:5080" })
+            {
+                Environment.SetEnvironmentVariable("KEPT_ACCOUNT_URL", url);
+                var gate = new ProGate(Client(server, SignedIn()));
+                await gate.RefreshAsync();
+                Assert.Equal((ProAccess.Locked, "offline"), (gate.Access, gate.LastError?.Code));
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("KEPT_ACCOUNT_URL", saved);
+        }
+        Assert.Empty(server.Calls);
+    }
 }
