@@ -96,7 +96,8 @@ internal sealed record OutgoingFile(string Path, string Name, string Mime, long 
 
         if (cleaned.Length > 120)
         {
-            cleaned = cleaned[..120];
+            // A character outside the basic plane is kept whole or dropped, never split in two.
+            cleaned = cleaned[..(char.IsHighSurrogate(cleaned[119]) ? 119 : 120)];
         }
 
         return cleaned.Length == 0 ? "File" : cleaned;
