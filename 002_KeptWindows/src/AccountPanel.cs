@@ -325,6 +325,9 @@ sealed partial class AccountPanel : StackPanel {
         try {
             await work();
         } catch (AccountException ex) {
+            // Enabled again first: a disabled panel gives no field focus, and a disabled resend
+            // button reads as still cooling down.
+            IsEnabled = true;
             // Clears "Working…" before the error is routed, so a field error isn't shown beside a
             // stale progress line.
             status.Text = "";

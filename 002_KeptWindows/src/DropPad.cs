@@ -298,7 +298,8 @@ sealed class DropPad : Window
     {
         sending = true;
         var shown = name ?? System.IO.Path.GetFileName(path);
-        var percent = -1;
+        // -5 / 5 is -1, a band no real value is in, so the first call (0%) shows.
+        var percent = -5;
         void Progress(double fraction)
         {
             var p = (int)(fraction * 100);

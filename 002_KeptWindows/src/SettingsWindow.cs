@@ -120,7 +120,7 @@ sealed class SettingsWindow : System.Windows.Window
                 System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) != System.Windows.MessageBoxResult.Yes) return;
             // Pinned items and items on a pinboard are always kept.
             history.Library.Items.RemoveAll(i => !i.IsPinned && i.BoardId == null);
-            save(); status.Text = "History cleared";
+            status.Text = save() ? "History cleared" : "History is cleared in memory; saving failed.";
         }));
         root.Children.Add(status);
         root.Children.Add(new System.Windows.Controls.TextBlock

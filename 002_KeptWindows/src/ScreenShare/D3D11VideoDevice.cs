@@ -381,7 +381,7 @@ internal sealed class H264Decoder : IDisposable
 internal static class MediaFoundation
 {
     internal const int NoMoreTypes = unchecked((int)0xC00D36B9);
-    internal const int NotAccepting = unchecked((int)0xC00D36B0);
+    internal const int NotAccepting = unchecked((int)0xC00D36B5);
     internal const int StreamChange = unchecked((int)0xC00D6D61);
     internal const int NeedMoreInput = unchecked((int)0xC00D6D72);
     internal const uint ProvidesSamples = 0x100;
