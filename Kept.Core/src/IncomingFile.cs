@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 
 namespace Kept.Core;
 
-/// <summary>Verifies one resumed file while it downloads and atomically publishes it.</summary>
+/// <summary>Verifies one file while it downloads and atomically publishes it.</summary>
 internal sealed class IncomingFile(Guid id, long size, string sha256, string temporary)
     : IAsyncDisposable
 {
@@ -31,7 +31,7 @@ internal sealed class IncomingFile(Guid id, long size, string sha256, string tem
         // Chunks must arrive in order and be exactly 256 KiB, except a shorter last one: a 600 KiB
         // file takes 256, 256 and 88. Any chunk after completion is rejected.
         if (chunk.Id != Id || chunk.Index != index || written >= Size
-            || chunk.Data.Length != Math.Min(256L * 1024, Size - written))
+            || chunk.Data.Length != Math.Min(LinkChunk.MaxBytes, Size - written))
             throw new InvalidDataException("Invalid file chunk order or length.");
         await stream.WriteAsync(chunk.Data, token);
         hash.AppendData(chunk.Data.Span);

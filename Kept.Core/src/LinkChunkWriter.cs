@@ -12,7 +12,7 @@ internal static class LinkChunkWriter
     internal static byte[] Encode(this LinkChunk chunk)
     {
         // Empty data, or more than the sender's 262144-byte chunk, is rejected.
-        if (chunk.Data.Length is > 262144 or 0)
+        if (chunk.Data.Length is > LinkChunk.MaxBytes or 0)
         {
             throw new InvalidDataException("Invalid file chunk.");
         }

@@ -82,14 +82,14 @@ public sealed class LinkSession : IAsyncDisposable
     public static async Task<LinkSession> Connect(Stream stream, Guid ownId, Guid peer, byte[] key, CancellationToken token)
     {
         var version = Negotiate(await ReadPlain(stream, token));
-        var phone = RandomNumberGenerator.GetBytes(16);
+        var phoneChallenge = RandomNumberGenerator.GetBytes(16);
         await WritePlain(stream, new LinkPacket("session", version, null, Id(ownId), null, null, null,
-            MinVersion, LinkWire.MaxVersion, Nonce: Convert.ToBase64String(phone)), token);
+            MinVersion, LinkWire.MaxVersion, Nonce: Convert.ToBase64String(phoneChallenge)), token);
         var reply = await ReadPlain(stream, token);
         if (reply.Type != "challenge" || !Guid.TryParse(reply.Sender, out var sender) || sender != peer
             || reply.Version != version)
             throw new InvalidDataException(reply.Error ?? "The device didn't open a session.");
-        var (phoneToMac, macToPhone) = LinkWire.DeriveKeys(key, Challenge(reply.Nonce), phone);
+        var (phoneToMac, macToPhone) = LinkWire.DeriveKeys(key, Challenge(reply.Nonce), phoneChallenge);
         var session = new LinkSession(stream, peer, version, phoneToMac, macToPhone);
         await session.Confirm(first: true, token);
         return session;
@@ -110,11 +110,11 @@ public sealed class LinkSession : IAsyncDisposable
             throw new InvalidDataException("An unpaired device tried to connect.");
         }
         var version = Negotiate(request);
-        var phone = Challenge(request.Nonce);
-        var mac = RandomNumberGenerator.GetBytes(16);
+        var phoneChallenge = Challenge(request.Nonce);
+        var macChallenge = RandomNumberGenerator.GetBytes(16);
         await WritePlain(stream, new LinkPacket("challenge", version, null, Id(ownId), null, null, null,
-            Nonce: Convert.ToBase64String(mac)), token);
-        var (phoneToMac, macToPhone) = LinkWire.DeriveKeys(key, mac, phone);
+            Nonce: Convert.ToBase64String(macChallenge)), token);
+        var (phoneToMac, macToPhone) = LinkWire.DeriveKeys(key, macChallenge, phoneChallenge);
         var session = new LinkSession(stream, peer, version, macToPhone, phoneToMac);
         await session.Confirm(first: false, token);
         return session;

@@ -25,7 +25,7 @@ internal sealed record OutgoingFile(string Path, string Name, string Mime, long 
             throw new InvalidOperationException("Empty files can't be sent.");
         }
 
-        if (info.Length > 104857600)
+        if (info.Length > IncomingFile.MaxBytes)
         {
             throw new InvalidOperationException("Files over 100 MB can't be sent.");
         }
@@ -56,7 +56,7 @@ internal sealed record OutgoingFile(string Path, string Name, string Mime, long 
         await using var stream = new FileStream(
             Path, FileMode.Open, FileAccess.Read, FileShare.Read, bufferSize: 65536, useAsync: true);
 
-        var buffer = new byte[262144];
+        var buffer = new byte[LinkChunk.MaxBytes];
         long sent = 0;
         uint index = 0;
 
@@ -71,7 +71,7 @@ internal sealed record OutgoingFile(string Path, string Name, string Mime, long 
 
             // Chunks are 262144 bytes, the most the encoder accepts; only the last is shorter,
             // e.g. 600000 bytes goes as 262144, 262144, 75712.
-            var wanted = (int)Math.Min(262144, Size - sent);
+            var wanted = (int)Math.Min(LinkChunk.MaxBytes, Size - sent);
             // Throws if the file became shorter than the prepared Size; a longer file is sent only
             // up to Size.
             await stream.ReadExactlyAsync(buffer.AsMemory(0, wanted), token);

@@ -17,10 +17,11 @@ internal sealed record ScreenFrame(bool IsKeyframe, ulong Pts, byte[] Data)
         plaintext.Length > 0 && plaintext[0] == Marker;
 
     /// <summary>
-    /// Leaves 28 bytes beyond the header within 2097152; the long sum can't overflow near
-    /// int.MaxValue.
+    /// Leaves the seal's overhead beyond the header within LinkWire.MaxFrameBytes; the long sum
+    /// can't overflow near int.MaxValue.
     /// </summary>
-    internal static bool Fits(int dataBytes) => HeaderBytes + (long)dataBytes + 28 <= 2097152;
+    internal static bool Fits(int dataBytes) =>
+        HeaderBytes + (long)dataBytes + LinkWire.SealOverheadBytes <= LinkWire.MaxFrameBytes;
 
     internal static ScreenFrame? Decode(byte[] plaintext)
     {
