@@ -363,8 +363,7 @@ sealed partial class AccountPanel : StackPanel {
     }
 
     static TextBlock FieldError() {
-        var block = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = PanelStyle.Danger, Margin = new Thickness(0, 4, 0, 0), Visibility = Visibility.Collapsed };
-        return Live(block);
+        return Live(new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = PanelStyle.Danger, Margin = new Thickness(0, 4, 0, 0), Visibility = Visibility.Collapsed });
     }
 
     static Button SmallButton(string title) => new() { Content = title, Padding = new Thickness(10, 7, 10, 7), Margin = new Thickness(0, 0, 8, 0) };

@@ -29,11 +29,11 @@ sealed class AccountStore(string path) : IAccountStore {
     var json = JsonSerializer.SerializeToUtf8Bytes(record);
     var temp = path + ".tmp";
     try {
-      var sealed_ = ProtectedData.Protect(json, null, DataProtectionScope.CurrentUser);
+      var encrypted = ProtectedData.Protect(json, null, DataProtectionScope.CurrentUser);
       Directory.CreateDirectory(Path.GetDirectoryName(path)!);
       // Writing to a temp file and then moving it keeps the old account whole if writing fails;
       // the finally removes any leftover temp.
-      File.WriteAllBytes(temp, sealed_);
+      File.WriteAllBytes(temp, encrypted);
       File.Move(temp, path, overwrite: true);
     } finally {
       CryptographicOperations.ZeroMemory(json);

@@ -52,7 +52,7 @@ static class Dialogs {
     cancel.Click += (_, _) => window.DialogResult = false;
     window.Content = root;
     // Focus the name when starting without a title, otherwise the text.
-    window.Loaded += (_, _) => (title.Length == 0 ? (UIElement)name : text).Focus();
+    window.Loaded += (_, _) => (title.Length == 0 ? name : text).Focus();
     window.ShowDialog();
     // Null when cancelled or closed without saving.
     return result;

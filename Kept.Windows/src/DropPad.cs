@@ -107,7 +107,7 @@ sealed class DropPad : Window
             // Tool-window keeps it out of Alt+Tab. The handle exists only from SourceInitialized
             // on.
             Native.SetWindowLongPtr(handle, Native.GWL_EXSTYLE,
-                (nint)(Native.GetWindowLongPtr(handle, Native.GWL_EXSTYLE) | Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW));
+                Native.GetWindowLongPtr(handle, Native.GWL_EXSTYLE) | Native.WS_EX_NOACTIVATE | Native.WS_EX_TOOLWINDOW);
         };
 
         // Unobtrusive at rest; the idle cursor shouldn't read as a target.
@@ -153,8 +153,8 @@ sealed class DropPad : Window
         // Anchored at the bottom centre, so the tile grows upward out of the strip.
         tile.RenderTransformOrigin = new System.Windows.Point(0.5, 1);
         tile.RenderTransform = new ScaleTransform();
-        ((ScaleTransform)tile.RenderTransform).BeginAnimation(ScaleTransform.ScaleXProperty, appear);
-        ((ScaleTransform)tile.RenderTransform).BeginAnimation(ScaleTransform.ScaleYProperty, appear);
+        tile.RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, appear);
+        tile.RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, appear);
     }
 
     void Collapse()

@@ -127,7 +127,7 @@ sealed class MainWindow : Window
         // settings stand alone and keep a taskbar entry.
         if (settingsWindow is null)
         {
-            settingsWindow = new SettingsWindow(IsVisible ? this : null!, history, Save);
+            settingsWindow = new SettingsWindow(IsVisible ? this : null, history, Save);
             settingsWindow.Closed += (_, _) => settingsWindow = null;
         }
         settingsWindow.Show();
@@ -153,14 +153,14 @@ sealed class MainWindow : Window
     public void SetNotice(string text) => OnUi(() => status.Text = text);
 
     /// <summary>
-    /// Keeps an arriving item. <paramref name="from"/> marks an arrival the user didn't make here
+    /// Keeps an arriving item. <paramref name="announce"/> marks an arrival the user didn't make here
     /// and wouldn't otherwise notice (a file a device sent, which Kept saved in its received
     /// folder), so the status line announces it; local copies and device text pass false.
     /// </summary>
-    public void Receive(Clip clip, bool from) => OnUi(() =>
+    public void Receive(Clip clip, bool announce) => OnUi(() =>
     {
         if (history.Capture(clip, DateTimeOffset.UtcNow)) Save();
-        if (from) SetNotice($"{clip.SourceApp ?? "A device"} sent {Label(clip)}");
+        if (announce) SetNotice($"{clip.SourceApp ?? "A device"} sent {Label(clip)}");
     });
 
     /// <summary>Drops the items received from an unpaired device.</summary>

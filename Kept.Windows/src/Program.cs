@@ -4,12 +4,11 @@ using System.Threading;
 using Kept.Core;
 using Kept.Windows.Platform;
 using Application = System.Windows.Application;
-using ComponentException = System.ComponentModel.Win32Exception;
+using Win32Exception = System.ComponentModel.Win32Exception;
 using MessageBox = System.Windows.MessageBox;
 using MessageBoxButton = System.Windows.MessageBoxButton;
 using MessageBoxImage = System.Windows.MessageBoxImage;
 using ShutdownMode = System.Windows.ShutdownMode;
-using UnhandledExceptionEventArgs = System.Windows.Threading.DispatcherUnhandledExceptionEventArgs;
 
 namespace Kept.Windows;
 
@@ -85,10 +84,10 @@ static class Program
             using var devices = new Devices.DeviceLink(Path.GetDirectoryName(path)!);
             var window = new MainWindow(history, store, bridge, devices); main = window;
             devices.Screens.Started += stream => Kept.Windows.ScreenShare.ScreenShareWindow.Attach(window.Dispatcher, stream);
-            devices.TextReceived += (text, device, id) => window.Receive(new Clip { Text = text, SourceApp = device, SourceDevice = id.ToString() }, from: false);
+            devices.TextReceived += (text, device, id) => window.Receive(new Clip { Text = text, SourceApp = device, SourceDevice = id.ToString() }, announce: false);
             devices.RemoveReceived = window.RemoveReceived;
             devices.ReassignReceived = window.ReassignReceived;
-            devices.FileReceived = clip => window.Receive(clip, from: true);
+            devices.FileReceived = clip => window.Receive(clip, announce: true);
             // Devices start only if a pairing file exists, and only after the window has loaded.
             // InvokeAsync runs Start after this handler returns.
             window.Loaded += (_, _) => { if (File.Exists(Path.Combine(Path.GetDirectoryName(path)!, "devices.dat"))) window.Dispatcher.InvokeAsync(devices.Start); };
@@ -117,7 +116,7 @@ static class Program
             tray.DoubleClick += (_, _) => window.Toggle();
 
             bridge.ToggleRequested += window.Toggle;
-            bridge.Captured += clip => window.Receive(clip, from: false);
+            bridge.Captured += clip => window.Receive(clip, announce: false);
             bridge.Notice += window.SetNotice;
 
             // The drop pad is shown only while the main window is hidden.
@@ -140,7 +139,7 @@ static class Program
             };
             app.Run();
         }
-        catch (Exception error) when (error is ComponentException or IOException or UnauthorizedAccessException)
+        catch (Exception error) when (error is Win32Exception or IOException or UnauthorizedAccessException)
         {
             MessageBox.Show(error.Message, "Kept couldn't start",
                             MessageBoxButton.OK, MessageBoxImage.Error);

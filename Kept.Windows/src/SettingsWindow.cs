@@ -9,7 +9,7 @@ namespace Kept.Windows;
 /// <summary>Native lifecycle, privacy, and backup settings for the Windows preview.</summary>
 sealed class SettingsWindow : System.Windows.Window
 {
-    public SettingsWindow(System.Windows.Window owner, History history, Func<bool> save)
+    public SettingsWindow(System.Windows.Window? owner, History history, Func<bool> save)
     {
         Title = "Kept — Settings";
         // Without this the window is the WPF logo in the title bar and the task
@@ -17,7 +17,6 @@ sealed class SettingsWindow : System.Windows.Window
         Icon = PanelStyle.AppIcon;
         Owner = owner;
         Width = 590; Height = 650;
-        // owner is checked for null even though the parameter type does not allow it.
         WindowStartupLocation = owner == null
             ? System.Windows.WindowStartupLocation.CenterScreen
             : System.Windows.WindowStartupLocation.CenterOwner;

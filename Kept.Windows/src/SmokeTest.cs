@@ -51,7 +51,7 @@ static class SmokeTest
         // Port 0 lets the system choose a free port, so parallel runs don't collide.
         using var server = new TcpListener(IPAddress.Loopback, 0);
         server.Start();
-        var port = ((IPEndPoint)server.LocalEndpoint!).Port;
+        var port = ((IPEndPoint)server.LocalEndpoint).Port;
         using var client = new TcpClient();
         // The connect starts before the accept is awaited; awaiting it first would wait for an
         // accept that never starts.
@@ -65,7 +65,7 @@ static class SmokeTest
         var initiator = Guid.NewGuid(); var responder = Guid.NewGuid();
         // Started without awaiting, so the responder runs alongside Initiate. Both sides exchange
         // over one connection and would stall if run in turn.
-        var response = ResponsePacket();
+        var response = Respond();
         var peer = await DesktopPairing.Initiate(client.GetStream(), initiator, "Sender", "127.0.0.1", port, port,
             (_, code, _) => { initiatorCode = code; return Task.FromResult(true); }, token);
         var listener = await response;
@@ -81,11 +81,11 @@ static class SmokeTest
             !stored.Devices.Single().Key.AsSpan().SequenceEqual(peer.Key))
             throw new System.IO.InvalidDataException("Paired device did not survive a protected store round trip.");
 
-        async Task<PairedDevice> ResponsePacket()
+        async Task<PairedDevice> Respond()
         {
             var stream = incoming.GetStream();
             await LinkSession.WritePlain(stream, new LinkPacket(null, 0, null, null, null, null, null,
-                                                                 2, 5), token);
+                LinkSession.MinVersion, 5), token);
             var request = await LinkSession.ReadPlain(stream, token);
             return await DesktopPairing.Respond(stream, request, responder, "Receiver", "127.0.0.1", port,
                 (_, _) => Task.FromResult(true), (_, code, _) => { responderCode = code; return Task.FromResult(true); }, token);

@@ -15,19 +15,19 @@ namespace Kept.Windows.Devices;
 /// </summary>
 internal static class DesktopPairing
 {
-    public static async Task<PairedDevice> Initiate(Stream stream, Guid ownId, string ownName, string host, int port, int port2,
+    public static async Task<PairedDevice> Initiate(Stream stream, Guid ownId, string ownName, string host, int peerPort, int ownPort,
         Func<string, string, CancellationToken, Task<bool>> compare, CancellationToken token)
     {
         var hello = await LinkSession.ReadPlain(stream, token);
         if (hello.Type is not null || (hello.Max ?? 0) < LinkSession.MinVersion)
             throw new InvalidDataException("The other computer runs a Kept version this one can't pair with. Update Kept on both.");
         using var ecdh = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        var offer = Offer(ownId, ownName, ecdh, port2);
+        var offer = Offer(ownId, ownName, ecdh, ownPort);
         await LinkSession.WritePlain(stream, offer, token);
         var reply = await LinkSession.ReadPlain(stream, token);
         var (peerId, peerName) = Check(reply, ownId);
         var key = await Agree(stream, ecdh, offer, reply, true, peerName, compare, token);
-        return new PairedDevice(peerId, peerName, key, true, port, host, reply.Platform, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow);
+        return new PairedDevice(peerId, peerName, key, true, peerPort, host, reply.Platform, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow);
     }
 
     /// <summary>

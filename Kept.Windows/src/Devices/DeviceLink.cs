@@ -100,7 +100,7 @@ internal sealed class DeviceLink : IDisposable
     /// </summary>
     public string InvitePhone()
     {
-        var own = Listening();
+        var ownPort = Listening();
         var hosts = NetworkInterface.GetAllNetworkInterfaces()
             .Where(face => face.OperationalStatus == OperationalStatus.Up && face.NetworkInterfaceType != NetworkInterfaceType.Loopback)
             .SelectMany(face => face.GetIPProperties().UnicastAddresses)
@@ -112,7 +112,7 @@ internal sealed class DeviceLink : IDisposable
         var secret = RandomNumberGenerator.GetBytes(32);
         invitation = (secret, DateTimeOffset.UtcNow.Add(Pairing));
         return $"kept://pair?id={LinkSession.Id(store.Id)}&name={Uri.EscapeDataString(ownName)}&host={string.Join(',', hosts)}" +
-            $"&port={own}&v={LinkSession.MinVersion}&max={LinkWire.MaxVersion}&secret={Base64Url.EncodeToString(secret)}";
+            $"&port={ownPort}&v={LinkSession.MinVersion}&max={LinkWire.MaxVersion}&secret={Base64Url.EncodeToString(secret)}";
     }
 
     public void CancelInvite() => invitation = null;
@@ -150,12 +150,12 @@ internal sealed class DeviceLink : IDisposable
 
     public async Task PairComputer(NearbyComputer computer, CancellationToken token)
     {
-        var own = Listening();
+        var ownPort = Listening();
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(token, lifetime.Token);
         timeout.CancelAfter(Pairing);
         using var client = new TcpClient();
         await Reach(client, computer.Name, computer.Host, computer.Port, timeout.Token);
-        Pair(await DesktopPairing.Initiate(client.GetStream(), store.Id, ownName, computer.Host, computer.Port, own,
+        Pair(await DesktopPairing.Initiate(client.GetStream(), store.Id, ownName, computer.Host, computer.Port, ownPort,
             AskCompare, timeout.Token));
     }
 
