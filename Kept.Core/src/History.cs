@@ -347,9 +347,9 @@ public sealed class LibraryStore(string path)
         if (decoded.Items.Any(i => i is null || i.Files is null
                 || i.Files.Any(f => f is null) || !Enum.IsDefined(i.Type)))
             throw new InvalidDataException("Invalid clipboard item.");
-        // These mirror History's limits: 10_000 is MaxItems, 104_857_600 is 100 MiB in total,
+        // These mirror History's limits: MaxItems items, 104_857_600 is 100 MiB in total,
         // 26_214_400 is 25 MiB per item.
-        if (decoded.Items.Count > 10_000
+        if (decoded.Items.Count > History.MaxItems
             || decoded.Items.Sum(i => i.PayloadBytes) > 104_857_600
             || decoded.Items.Any(i => i.PayloadBytes > 26_214_400)
             || decoded.Boards.Any(b => b is null || b.Name is null)

@@ -49,7 +49,7 @@ public sealed class LibraryStoreTests : IDisposable
             Edited(n => n["Settings"]!["HistoryLimit"] = 30),
             Edited(n => n["Items"]![0]!["Type"] = 7),
             Edited(n => n["Snippets"] = null),
-            Edited(n => n["Items"] = new JsonArray([.. Enumerable.Range(0, 10_001).Select(_ => new JsonObject())])),
+            Edited(n => n["Items"] = new JsonArray([.. Enumerable.Range(0, History.MaxItems + 1).Select(_ => new JsonObject())])),
         })
         {
             File.WriteAllText(path, text);

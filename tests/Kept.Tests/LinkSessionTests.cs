@@ -87,7 +87,7 @@ public sealed class LinkSessionTests : IAsyncLifetime
         var id = Guid.NewGuid();
 
         await phoneEnd.Write(file.Header(id), token);
-        await phoneEnd.WriteChunk(new LinkChunk(id, 1, new byte[300_000 - 262_144]), token);
+        await phoneEnd.WriteChunk(new LinkChunk(id, 1, new byte[300_000 - LinkChunk.MaxBytes]), token);
         await phoneEnd.SendText("after", token);
         await atMac.WaitAsync(Wait);
 

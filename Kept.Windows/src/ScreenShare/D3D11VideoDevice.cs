@@ -256,7 +256,7 @@ internal sealed class H264Decoder : IDisposable
         {
             MediaFoundation.Check(active.GetOutputStreamInfo(0, out var info));
             MediaFoundation.Sample? caller = null;
-            var each = default(MediaFoundation.Output);
+            var output = default(MediaFoundation.Output);
             var callerPointer = nint.Zero;
             try
             {
@@ -272,9 +272,9 @@ internal sealed class H264Decoder : IDisposable
                     try { MediaFoundation.Check(caller.AddBuffer(callerBuffer)); }
                     finally { MediaFoundation.Release(callerBuffer); }
                     // This pointer carries its own reference, released in the finally below.
-                    each.Sample = callerPointer = MediaFoundation.SamplePointer(caller);
+                    output.Sample = callerPointer = MediaFoundation.SamplePointer(caller);
                 }
-                int hr = active.ProcessOutput(0, 1, ref each, out _);
+                int hr = active.ProcessOutput(0, 1, ref output, out _);
                 if (hr == MediaFoundation.NeedMoreInput) return result;
                 // After a format change the output type is chosen again and the loop retries with
                 // fresh stream info.
@@ -284,11 +284,11 @@ internal sealed class H264Decoder : IDisposable
                     continue;
                 }
                 MediaFoundation.Check(hr);
-                if (each.Sample == 0) return result;
+                if (output.Sample == 0) return result;
                 // If the decoder returned the sample allocated here, its existing wrapper is
                 // reused; otherwise the returned pointer is wrapped.
-                var provided = callerPointer == each.Sample && caller is not null
-                    ? caller : (MediaFoundation.Sample)Marshal.GetObjectForIUnknown(each.Sample);
+                var provided = callerPointer == output.Sample && caller is not null
+                    ? caller : (MediaFoundation.Sample)Marshal.GetObjectForIUnknown(output.Sample);
                 try
                 {
                     result = Read(provided) ?? result;
@@ -303,10 +303,10 @@ internal sealed class H264Decoder : IDisposable
             }
             finally
             {
-                if (each.Events != 0) Marshal.Release(each.Events);
+                if (output.Events != 0) Marshal.Release(output.Events);
                 // A decoder-supplied pointer is released separately from the allocated one so
                 // neither is released twice.
-                if (each.Sample != nint.Zero && each.Sample != callerPointer) Marshal.Release(each.Sample);
+                if (output.Sample != nint.Zero && output.Sample != callerPointer) Marshal.Release(output.Sample);
                 if (callerPointer != 0) Marshal.Release(callerPointer);
                 MediaFoundation.Release(caller);
             }
@@ -341,12 +341,12 @@ internal sealed class H264Decoder : IDisposable
             }
             else
             {
-                MediaFoundation.Check(buffer.Lock(out nint data2d, out _, out int length));
+                MediaFoundation.Check(buffer.Lock(out nint bytes, out _, out int length));
                 try
                 {
                     if (length <= 0 || length > (long)stride * outputHeight * 2) throw new InvalidDataException("Invalid NV12 buffer size.");
                     data = new byte[length];
-                    Marshal.Copy(data2d, data, 0, length);
+                    Marshal.Copy(bytes, data, 0, length);
                 }
                 finally { buffer.Unlock(); }
                 // A plain buffer keeps the stride reported by the output type.
@@ -429,13 +429,13 @@ internal static class MediaFoundation
     /// </summary>
     internal static int SetInput(Transform transform, Attributes type)
     {
-        var outputGuid = new Guid("44AE0FA8-EA31-4109-8D2E-4CAE4997C555");
+        var mediaTypeId = new Guid("44AE0FA8-EA31-4109-8D2E-4CAE4997C555");
         nint unknown = Marshal.GetIUnknownForObject(type);
         try
         {
-            Check(Marshal.QueryInterface(unknown, outputGuid, out nint output));
-            try { return transform.SetInputType(0, output, 0); }
-            finally { Marshal.Release(output); }
+            Check(Marshal.QueryInterface(unknown, mediaTypeId, out nint mediaType));
+            try { return transform.SetInputType(0, mediaType, 0); }
+            finally { Marshal.Release(mediaType); }
         }
         finally { Marshal.Release(unknown); }
     }
