@@ -30,7 +30,7 @@ public sealed class History
         // loader rejects for size.
         if (incoming.PayloadBytes > 25 * 1024 * 1024) return false;
         if (incoming.Type == ClipType.Text && string.IsNullOrEmpty(incoming.Text)) return false;
-        if (incoming.Type == ClipType.Image) { var p = incoming.Png; if (p == null || p.Length == 0) return false; }
+        if (incoming.Type == ClipType.Image) { if (incoming.Png == null || incoming.Png.Length == 0) return false; }
         if (incoming.Type == ClipType.Files && incoming.Files.Length == 0) return false;
         // Entries are trimmed before comparing. A null SourceApp never matches.
         if (Library.Settings.IgnoredApps.Any(app =>
@@ -125,7 +125,7 @@ public sealed class History
         // Sensitive items expire after SensitiveMinutes even when pinned or on a board: with 5, a
         // copy made at 10:00 goes at 10:05. Other items expire only when unpinned, unboarded and
         // RetentionDays > 0; 0 keeps them indefinitely.
-        int removed = Library.Items.RemoveAll(i => i.Sensitive is SensitiveKind _
+        int removed = Library.Items.RemoveAll(i => i.Sensitive is not null
             ? now - i.CopiedAt >= TimeSpan.FromMinutes(settings.SensitiveMinutes)
             : !i.IsPinned && i.BoardId is null && settings.RetentionDays > 0
                 && now - i.CopiedAt >= TimeSpan.FromDays(settings.RetentionDays));
@@ -158,7 +158,7 @@ public sealed class History
     /// items until the estimated encoded size fits. Returns whether anything
     /// changed.
     /// </summary>
-    public bool TrimForStorage(long budget = 150 * 1024 * 1024)
+    public bool TrimForStorage(long budget = LibraryStore.ItemBudget)
     {
         // Sensitive items are skipped because Save never writes them. The cheap upper bound is
         // checked first, and the per-character count runs only if it exceeds the budget.
@@ -258,7 +258,7 @@ public sealed class History
 /// </summary>
 public sealed class LibraryStore(string path)
 {
-    private readonly string fh = path;
+    private readonly string path = path;
     /// <summary>
     /// Checked before reading and after writing. It sits 10 MiB above ItemBudget.
     /// </summary>
@@ -302,7 +302,7 @@ public sealed class LibraryStore(string path)
     public static long EncodedBytes(Clip clip) =>
         ItemOverhead + (((clip.Png?.Length ?? 0) + 2L) / 3L) * 4L
         + Escaped(clip.Text) + Escaped(clip.Html) + Escaped(clip.Rtf)
-        + clip.Files.Sum(f => (long)Escaped(f));
+        + clip.Files.Sum(f => Escaped(f));
     private static readonly JsonSerializerOptions Options = new() { WriteIndented = true };
 
     /// <summary>
@@ -314,16 +314,16 @@ public sealed class LibraryStore(string path)
     {
         // Version and platform are checked on the raw JSON first, so a foreign file gets a
         // specific message instead of a deserialization error.
-        using (var version = JsonDocument.Parse(json))
+        using (var document = JsonDocument.Parse(json))
         {
-            if (version.RootElement.ValueKind != JsonValueKind.Object
-                || !version.RootElement.TryGetProperty("FormatVersion", out var value)
+            if (document.RootElement.ValueKind != JsonValueKind.Object
+                || !document.RootElement.TryGetProperty("FormatVersion", out var value)
                 || value.ValueKind != JsonValueKind.Number
                 || !value.TryGetInt32(out var format) || format != 1)
                 throw new InvalidDataException(
                     "Unsupported or missing Windows library version.");
             // Only a library written by the Windows app is accepted.
-            if (!version.RootElement.TryGetProperty("Platform", out var platform)
+            if (!document.RootElement.TryGetProperty("Platform", out var platform)
                 || platform.ValueKind != JsonValueKind.String
                 || platform.GetString() != "KeptWindows")
                 throw new InvalidDataException(
@@ -338,8 +338,7 @@ public sealed class LibraryStore(string path)
         if (decoded.Items is null || decoded.Boards is null || decoded.Snippets is null
             || decoded.Settings is null || decoded.Settings.IgnoredApps is null)
             throw new InvalidDataException("Incomplete library.");
-        var retention = decoded.Settings.HistoryLimit;
-        if (retention is not (25 or 50 or 100 or 200)
+        if (decoded.Settings.HistoryLimit is not (25 or 50 or 100 or 200)
             || decoded.Settings.RetentionDays is not (0 or 1 or 7 or 30 or 90)
             || decoded.Settings.SensitiveMinutes is < 1 or > 60)
             throw new InvalidDataException("Invalid history settings.");
@@ -370,8 +369,8 @@ public sealed class LibraryStore(string path)
     {
         // An *existing* library that won't decode is corrupt — throw. A
         // genuinely *absent* library is empty.
-        if (!File.Exists(fh)) return new Library();
-        return Decode(ReadBounded(fh));
+        if (!File.Exists(path)) return new Library();
+        return Decode(ReadBounded(path));
     }
 
     /// <summary>
@@ -383,11 +382,11 @@ public sealed class LibraryStore(string path)
         // Checked before touching disk, so a refused save leaves the existing file untouched.
         if (library.Items.Count > History.MaxItems) throw new InvalidDataException(
             "This library exceeds its item limit.");
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fh))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
         // Sensitive items are memory-only: they never persist.
         var persisted = library with { Items = library.Items.Where(i => i.Sensitive is null).ToList() };
         // The temporary file sits next to the target, so File.Move is a rename on the same volume.
-        string temporary = fh + ".tmp";
+        string temporary = path + ".tmp";
         // After a successful move the temporary file is gone, so finally only cleans up after a
         // failure, including the size check below.
         try
@@ -401,7 +400,7 @@ public sealed class LibraryStore(string path)
             }
             if (new FileInfo(temporary).Length > FileLimit) throw new InvalidDataException(
                 "The encoded library exceeds its 160 MiB file limit.");
-            File.Move(temporary, fh, overwrite: true);
+            File.Move(temporary, path, overwrite: true);
         }
         finally { if (File.Exists(temporary)) File.Delete(temporary); }
     }
